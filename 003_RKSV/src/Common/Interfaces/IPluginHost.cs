@@ -1,0 +1,8 @@
+namespace RKSV.Common.Interfaces
+{
+    public interface IPluginHost
+    {
+        bool RegisterPlugin(IPlugin plugin);
+    }
+
+}
