@@ -243,13 +243,13 @@ namespace RKSVComComplete
 
             switch (cardOSType)
             {
-                case CardOSVersion.CardOSV472SB_AT40:
+                case CardOSVersion.AT_OS_4_0:
                     return m_APDU.VerifyPinAT40(readerName, pin);
-                case CardOSVersion.CardOSV472SB_ATV:
+                case CardOSVersion.AT_OS_5_3:
                     return m_APDU.VerifyPinAT(readerName, pin);
-                case CardOSVersion.CardOSV4SECURE_GT32:
+                case CardOSVersion.GT_OS_5_0:
                 // Both GT variants share one routine, which receives the type to tell them apart.
-                case CardOSVersion.CardOSV4SECURE_GT64:
+                case CardOSVersion.GT_OS_5_3:
                     return m_APDU.VerifyPinGT(readerName, pin, cardOSType);
             }
             return false;

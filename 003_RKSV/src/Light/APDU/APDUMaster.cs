@@ -1247,7 +1247,7 @@ namespace RKSV.Light.APDU
         /// </summary>
         /// <param name="sigData"> sha256 hash</param>
         /// <returns>signed data with apdu</returns>
-        private static byte[] PsoCdsApdu(byte[] sigData)
+        protected static byte[] PsoCdsApdu(byte[] sigData)
         {
             byte[] apduData = "002a9e9a".ToByteArray();
 
@@ -1477,8 +1477,7 @@ namespace RKSV.Light.APDU
                     // the rest.
                     if (onlyFirst)
                         break;
-                    // The offset moves by 256 while each request asks for 255 bytes.
-                    offset = offset + 256;
+                    offset = offset + buffer.Length;
                 }
                 result = ms.ToArray();
             }
