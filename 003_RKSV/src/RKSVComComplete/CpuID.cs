@@ -27,8 +27,10 @@ namespace RKSVComComplete
         {
             if (File.Exists("/proc/cpuinfo"))
             {
-                // The first processor's vendor, family, model and stepping.
-                string[] keys = { "vendor_id", "cpu family", "model", "model name", "stepping" };
+                // The first processor's vendor, family, model and stepping (x86), or implementer,
+                // architecture, variant, part and revision (ARM).
+                string[] keys = { "vendor_id", "cpu family", "model", "model name", "stepping",
+                                  "CPU implementer", "CPU architecture", "CPU variant", "CPU part", "CPU revision" };
                 var firstProcessor = File.ReadLines("/proc/cpuinfo").TakeWhile(line => line.Trim().Length > 0);
                 return string.Join(";", firstProcessor.Where(line => keys.Contains(line.Split(':')[0].Trim())));
             }
