@@ -99,6 +99,24 @@ namespace RKSV.Tests
         }
 
         [Fact]
+        public void Certificate_chain_is_built_from_the_trust_store()
+        {
+            string certificate = CardCertificate(m_cards.Use(CardOSVersion.GT_OS_5_3));
+            string file = Temp.File(".cer");
+            File.WriteAllBytes(file, Convert.FromBase64String(certificate));
+
+            Assert.True(RKSVLight.GetCertificateChain(file, out string fromFile));
+            // Offline revocation finds no revocation list for the stand-in CA, so this one answers
+            // false, but lists the same chain.
+            APDUMaster.GetCertificateChain(certificate, out string fromBase64);
+
+            Assert.Equal(fromFile, fromBase64);
+            Assert.Equal(certificate, (string)JObject.Parse("{" + fromFile + "}")["Zertifizierungsstellen"][0]);
+            Assert.Equal(3, JObject.Parse("{" + fromFile + "}")["Zertifizierungsstellen"].Count());
+            Assert.False(RKSVLight.GetCertificateChain(null, out string none));
+        }
+
+        [Fact]
         public void Chain_file_is_read_by_GetChainApdu()
         {
             string reader = m_cards.Use(CardOSVersion.GT_OS_5_3);
