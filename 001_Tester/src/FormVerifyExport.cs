@@ -192,7 +192,7 @@ namespace Tester
             int x = output.Length - 1;
             for (int cnt = 0; cnt < output.Length; cnt++) number[x--] = output[cnt];
 
-            string testUmsatz = System.Text.Encoding.UTF8.GetString(output);
+            string testUmsatz = System.Text.Encoding.UTF8.GetString(inputBytes);
 
             // "STO" and "TRA" are passed through as text instead of being read as a number.
             if (testUmsatz != "STO" && testUmsatz != "TRA")
