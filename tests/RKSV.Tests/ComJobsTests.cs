@@ -73,7 +73,11 @@ namespace RKSV.Tests
             string[] parts = jws.Split('.');
             Assert.Equal(Encoding.UTF8.GetString(RKSVLight.Base64UrlDecode(parts[1])) + "_" + Convert.ToBase64String(RKSVLight.Base64UrlDecode(parts[2])), qrText);
             Assert.Equal(qrText, Images.DecodeQr(qr));
-            Assert.Equal(new Size(1000, 200), Images.Jpeg(ocr).Size);
+            Bitmap ocrImage = Images.Jpeg(ocr);
+            Assert.Equal(new Size(1000, 200), ocrImage.Size);
+            // Dark text on a white ground.
+            Assert.True(ocrImage.GetPixel(999, 199).GetBrightness() > 0.9f);
+            Assert.Contains(Enumerable.Range(0, 600).Select(x => ocrImage.GetPixel(x, 40).GetBrightness()), b => b < 0.3f);
         }
 
         [Fact]

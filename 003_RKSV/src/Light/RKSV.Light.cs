@@ -91,6 +91,7 @@ namespace RKSV.Light
         {
             System.Drawing.Image imgres = new Bitmap(1000, 200);
             Graphics g = Graphics.FromImage(imgres);
+            g.Clear(Color.White);
 
             FontFamily fontfam = new FontFamily("Courier New");
             System.Drawing.Font font = new System.Drawing.Font(fontfam, 16, FontStyle.Regular);
