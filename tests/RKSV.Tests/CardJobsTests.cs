@@ -111,8 +111,9 @@ namespace RKSV.Tests
             APDUMaster.GetCertificateChain(certificate, out string fromBase64);
 
             Assert.Equal(fromFile, fromBase64);
-            Assert.Equal(certificate, (string)JObject.Parse("{" + fromFile + "}")["Zertifizierungsstellen"][0]);
-            Assert.Equal(3, JObject.Parse("{" + fromFile + "}")["Zertifizierungsstellen"].Count());
+            JToken authorities = JObject.Parse("{" + fromFile + "}")["Zertifizierungsstellen"];
+            Assert.Equal(certificate, (string)authorities[0]);
+            Assert.Equal(3, authorities.Count());
             Assert.False(RKSVLight.GetCertificateChain(null, out string none));
         }
 
@@ -120,8 +121,7 @@ namespace RKSV.Tests
         public void Chain_file_is_read_by_GetChainApdu()
         {
             string reader = m_cards.Use(CardOSVersion.GT_OS_5_3);
-            string certificate = null, chain = null;
-            m_com.GetCardCertificate(reader, ref certificate, ref chain);
+            string certificate = CardCertificate(reader);
 
             var issuing = new X509Certificate2(Convert.FromBase64String(m_com.GetChainApdu(reader)));
 
