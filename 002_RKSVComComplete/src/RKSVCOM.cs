@@ -15,6 +15,7 @@ using System.Windows.Forms;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Globalization;
 
 namespace RKSVComComplete
 {
@@ -36,6 +37,12 @@ namespace RKSVComComplete
         /// </summary>
         bool m_licensed;
         bool m_isTerminalServer;
+
+        /// <summary>
+        /// Amounts are read in the current culture without group separators, so a separator other
+        /// than the culture's decimal separator is refused instead of being dropped.
+        /// </summary>
+        const NumberStyles AmountStyle = NumberStyles.Number & ~NumberStyles.AllowThousands;
 
         /// <summary>
         /// Shared instance used by GetQrCodeString and DecryptAES256_CTR. IsCardReaderPresent and
@@ -143,6 +150,8 @@ namespace RKSVComComplete
             RegistryKey inprocServer32 = k.OpenSubKey("InprocServer32", true);
             inprocServer32.DeleteValue("CodeBase", false);
             inprocServer32.Close();
+
+            k.Close();
         }
 
         /// <summary>
@@ -267,8 +276,8 @@ namespace RKSVComComplete
             // return false.
             try
             {
-                MemoryStream ms = new MemoryStream(Convert.FromBase64String(base64image));
-                var bit = new Bitmap(ms);
+                using MemoryStream ms = new MemoryStream(Convert.FromBase64String(base64image));
+                using var bit = new Bitmap(ms);
 
                 // save as whatever image type you like
                 switch (mimetype)
@@ -294,7 +303,8 @@ namespace RKSVComComplete
                     // BMP.
                     case "image/mbmp":
                     case "mime/mbmp":
-                        MonochromeBitmap.ConvertTo1Bit(bit).Save(path, ImageFormat.Bmp);
+                        using (Bitmap monochrome = MonochromeBitmap.ConvertTo1Bit(bit))
+                            monochrome.Save(path, ImageFormat.Bmp);
                         break;
                     // Unknown types write nothing and return false. The extension in path never
                     // influences the format.
@@ -512,44 +522,43 @@ namespace RKSVComComplete
 
                 //Parse Nummernfelder
                 decimal decBetragSatzNormal;
-                // decimal.TryParse without a culture uses the current culture: "12,50" reads as
-                // 12.50 on a German-language system but as 1250 on an English (US) one.
-                if (!decimal.TryParse(sReBetragSatzNormal, out decBetragSatzNormal))
+                // "12,50" reads as 12.50 on a German-language system; "12.50" is refused there.
+                if (!decimal.TryParse(sReBetragSatzNormal, AmountStyle, CultureInfo.CurrentCulture, out decBetragSatzNormal))
                 {
                     sAntwort = "ReBetragSatzNormal fehlgeschlagen!";
                     return false;
                 }
 
                 decimal decBetragSatzErmaessigt1;
-                if (!decimal.TryParse(sReBetragSatzErmaessigt1, out decBetragSatzErmaessigt1))
+                if (!decimal.TryParse(sReBetragSatzErmaessigt1, AmountStyle, CultureInfo.CurrentCulture, out decBetragSatzErmaessigt1))
                 {
                     sAntwort = "ReBetragSatzErmaessigt1 fehlgeschlagen!";
                     return false;
                 }
 
                 decimal decBetragSatzErmaessigt2;
-                if (!decimal.TryParse(sReBetragSatzErmaessigt2, out decBetragSatzErmaessigt2))
+                if (!decimal.TryParse(sReBetragSatzErmaessigt2, AmountStyle, CultureInfo.CurrentCulture, out decBetragSatzErmaessigt2))
                 {
                     sAntwort = "ReBetragSatzErmaessigt2 fehlgeschlagen!";
                     return false;
                 }
 
                 decimal decBetragSatzBesonders;
-                if (!decimal.TryParse(sReBetragSatzBesonders, out decBetragSatzBesonders))
+                if (!decimal.TryParse(sReBetragSatzBesonders, AmountStyle, CultureInfo.CurrentCulture, out decBetragSatzBesonders))
                 {
                     sAntwort = "ReBetragSatzBesonders fehlgeschlagen!";
                     return false;
                 }
 
                 decimal decBetragSatzNull;
-                if (!decimal.TryParse(sReBetragSatzNull, out decBetragSatzNull))
+                if (!decimal.TryParse(sReBetragSatzNull, AmountStyle, CultureInfo.CurrentCulture, out decBetragSatzNull))
                 {
                     sAntwort = "ReBetragSatzNull fehlgeschlagen!";
                     return false;
                 }
 
                 decimal decStandUmsatzzaehler;
-                if (!decimal.TryParse(sReStandUmsatzzaehler, out decStandUmsatzzaehler))
+                if (!decimal.TryParse(sReStandUmsatzzaehler, AmountStyle, CultureInfo.CurrentCulture, out decStandUmsatzzaehler))
                 {
                     sAntwort = "ReStandUmsatzzaehler fehlgeschlagen!";
                     return false;
@@ -652,35 +661,35 @@ namespace RKSVComComplete
 
                 //Parse Nummernfelder
                 decimal decBetragSatzNormal;
-                if (!decimal.TryParse(sReBetragSatzNormal, out decBetragSatzNormal))
+                if (!decimal.TryParse(sReBetragSatzNormal, AmountStyle, CultureInfo.CurrentCulture, out decBetragSatzNormal))
                 {
                     sAntwort = "ReBetragSatzNormal fehlgeschlagen!";
                     return false;
                 }
 
                 decimal decBetragSatzErmaessigt1;
-                if (!decimal.TryParse(sReBetragSatzErmaessigt1, out decBetragSatzErmaessigt1))
+                if (!decimal.TryParse(sReBetragSatzErmaessigt1, AmountStyle, CultureInfo.CurrentCulture, out decBetragSatzErmaessigt1))
                 {
                     sAntwort = "ReBetragSatzErmaessigt1 fehlgeschlagen!";
                     return false;
                 }
 
                 decimal decBetragSatzErmaessigt2;
-                if (!decimal.TryParse(sReBetragSatzErmaessigt2, out decBetragSatzErmaessigt2))
+                if (!decimal.TryParse(sReBetragSatzErmaessigt2, AmountStyle, CultureInfo.CurrentCulture, out decBetragSatzErmaessigt2))
                 {
                     sAntwort = "ReBetragSatzErmaessigt2 fehlgeschlagen!";
                     return false;
                 }
 
                 decimal decBetragSatzBesonders;
-                if (!decimal.TryParse(sReBetragSatzBesonders, out decBetragSatzBesonders))
+                if (!decimal.TryParse(sReBetragSatzBesonders, AmountStyle, CultureInfo.CurrentCulture, out decBetragSatzBesonders))
                 {
                     sAntwort = "ReBetragSatzBesonders fehlgeschlagen!";
                     return false;
                 }
 
                 decimal decBetragSatzNull;
-                if (!decimal.TryParse(sReBetragSatzNull, out decBetragSatzNull))
+                if (!decimal.TryParse(sReBetragSatzNull, AmountStyle, CultureInfo.CurrentCulture, out decBetragSatzNull))
                 {
                     sAntwort = "ReBetragSatzNull fehlgeschlagen!";
                     return false;
@@ -766,35 +775,35 @@ namespace RKSVComComplete
 
                 //Parse Nummernfelder
                 decimal decBetragSatzNormal;
-                if (!decimal.TryParse(sReBetragSatzNormal, out decBetragSatzNormal))
+                if (!decimal.TryParse(sReBetragSatzNormal, AmountStyle, CultureInfo.CurrentCulture, out decBetragSatzNormal))
                 {
                     sAntwort = "ReBetragSatzNormal fehlgeschlagen!";
                     return false;
                 }
 
                 decimal decBetragSatzErmaessigt1;
-                if (!decimal.TryParse(sReBetragSatzErmaessigt1, out decBetragSatzErmaessigt1))
+                if (!decimal.TryParse(sReBetragSatzErmaessigt1, AmountStyle, CultureInfo.CurrentCulture, out decBetragSatzErmaessigt1))
                 {
                     sAntwort = "ReBetragSatzErmaessigt1 fehlgeschlagen!";
                     return false;
                 }
 
                 decimal decBetragSatzErmaessigt2;
-                if (!decimal.TryParse(sReBetragSatzErmaessigt2, out decBetragSatzErmaessigt2))
+                if (!decimal.TryParse(sReBetragSatzErmaessigt2, AmountStyle, CultureInfo.CurrentCulture, out decBetragSatzErmaessigt2))
                 {
                     sAntwort = "ReBetragSatzErmaessigt2 fehlgeschlagen!";
                     return false;
                 }
 
                 decimal decBetragSatzBesonders;
-                if (!decimal.TryParse(sReBetragSatzBesonders, out decBetragSatzBesonders))
+                if (!decimal.TryParse(sReBetragSatzBesonders, AmountStyle, CultureInfo.CurrentCulture, out decBetragSatzBesonders))
                 {
                     sAntwort = "ReBetragSatzBesonders fehlgeschlagen!";
                     return false;
                 }
 
                 decimal decBetragSatzNull;
-                if (!decimal.TryParse(sReBetragSatzNull, out decBetragSatzNull))
+                if (!decimal.TryParse(sReBetragSatzNull, AmountStyle, CultureInfo.CurrentCulture, out decBetragSatzNull))
                 {
                     sAntwort = "ReBetragSatzNull fehlgeschlagen!";
                     return false;
@@ -927,7 +936,8 @@ namespace RKSVComComplete
                 var exportResult = string.Empty;
                 var rksvLight = new RKSVLight();
 
-                rksvLight.ExportJWS(certificate, certificateChain, jwsCompactReceipts, ref exportResult);
+                if (!rksvLight.ExportJWS(certificate, certificateChain, jwsCompactReceipts, ref exportResult))
+                    return false;
 
                 // WriteAllText overwrites an existing file and writes UTF-8 without a byte order
                 // mark.
@@ -974,7 +984,8 @@ namespace RKSVComComplete
                 var rksvLight = new RKSVLight();
                 
                 // Uses the same ';' split rules as ExportJWSDelimitedString.
-                ExportJWSDelimitedString(certificate, certificateChain, delimitedReceipts, ref exportResult);
+                if (!ExportJWSDelimitedString(certificate, certificateChain, delimitedReceipts, ref exportResult))
+                    return false;
 
                 System.IO.File.WriteAllText(path, exportResult);
 

@@ -135,6 +135,12 @@ namespace RKSV.Tests
             Assert.Equal(export, File.ReadAllText(file));
             Assert.Equal(export, delimited);
             Assert.Equal(export, File.ReadAllText(delimitedFile));
+
+            // A failed export writes no file and reports the failure.
+            string failed = Temp.File(".json");
+            Assert.False(m_com.ExportJWSToFile(m_key.CertificateBase64, chain, null, failed));
+            Assert.False(m_com.ExportJWSDelimitedStringToFile(m_key.CertificateBase64, chain, null, failed));
+            Assert.False(File.Exists(failed));
         }
 
         [Fact]
