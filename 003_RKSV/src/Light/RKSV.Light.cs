@@ -51,8 +51,8 @@ namespace RKSV.Light
         {
             try
             {
-                Bitmap bm = new Bitmap(256, 256);
-                QrCodeImgControl qr = new QrCodeImgControl();
+                using Bitmap bm = new Bitmap(256, 256);
+                using QrCodeImgControl qr = new QrCodeImgControl();
 
                 qr.Width = 256;
                 qr.Height = 256;
@@ -64,7 +64,7 @@ namespace RKSV.Light
                 qr.BackColor = Color.White;
                 qr.Text = System.Text.Encoding.UTF8.GetString(b1) + "_" + Convert.ToBase64String(b2);
                 qr.DrawToBitmap(bm, new Rectangle(0, 0, 256, 256));
-                MemoryStream ms = new MemoryStream();
+                using MemoryStream ms = new MemoryStream();
                 bm.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
                 output = new RKSVReceiptOutput();
                 output.JWSToken = receipt.JWSToken;
@@ -72,8 +72,8 @@ namespace RKSV.Light
                 output.QRText = qr.Text;
 
                 string msg = System.Text.Encoding.UTF8.GetString(b1) + "_" + Convert.ToBase64String(b2);
-                System.Drawing.Image imgOCRA = GetOCRAImage(msg);
-                MemoryStream msOCRA = new MemoryStream();
+                using System.Drawing.Image imgOCRA = GetOCRAImage(msg);
+                using MemoryStream msOCRA = new MemoryStream();
                 imgOCRA.Save(msOCRA, System.Drawing.Imaging.ImageFormat.Jpeg);
                 output.OCRAOutput = System.Convert.ToBase64String(msOCRA.ToArray());
                 output.OCRAText = msg;
@@ -90,11 +90,11 @@ namespace RKSV.Light
         private System.Drawing.Image GetOCRAImage(string input)
         {
             System.Drawing.Image imgres = new Bitmap(1000, 200);
-            Graphics g = Graphics.FromImage(imgres);
+            using Graphics g = Graphics.FromImage(imgres);
             g.Clear(Color.White);
 
-            FontFamily fontfam = new FontFamily("Courier New");
-            System.Drawing.Font font = new System.Drawing.Font(fontfam, 16, FontStyle.Regular);
+            using FontFamily fontfam = new FontFamily("Courier New");
+            using System.Drawing.Font font = new System.Drawing.Font(fontfam, 16, FontStyle.Regular);
 
 
             SizeF s = g.MeasureString(input, font);
@@ -319,7 +319,7 @@ namespace RKSV.Light
 
         }
 
-        public RetVal RemoveStoredCompany(DBUserCredentials credencials, ref RKSVUser user)
+        public RetVal RemoveStoredCompany(DBUserCredentials credencials, ref RKSVCompany company)
         {
             
             return RetVal.Error("Not implemented yet.", 255);

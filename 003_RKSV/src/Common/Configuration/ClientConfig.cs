@@ -342,6 +342,7 @@ namespace RKSV.Common.Configuration
             formatter.Serialize(memData, obj);
 
             serialized = memData;
+            bret = true;
 
 
             return bret;

@@ -180,15 +180,16 @@ namespace RKSV.Light.APDU
         /// </summary>
         /// <param name="message"></param>
         /// <param name="signature"></param>
+        /// <param name="pin">Card PIN</param>
         /// <returns></returns>
-        public bool Sign(Byte[] message, out Byte[] signature)
+        public bool Sign(Byte[] message, out Byte[] signature, string pin)
         {
             // The 37-byte signing command is a 5-byte header plus the 32-byte SHA-256 hash.
             byte[] signapdu = new byte[37];
             signature = null;
 
             // Trailing 0 needed to make the PIN a 0-terminated string
-            byte[] verifyAPDU = "00200081083132333435360000".ToByteArray(); // 123456 pin for atrust card
+            byte[] verifyAPDU = ("0020008108" + pin.ToPIN() + "0000").ToByteArray();
             byte[] mseAPDU = "002241b606840188800144".ToByteArray();   // "002241{TLV}", TLV for signature computation
 
             // The header bytes are 00 2A 90 81 20. The last byte is Lc = 32, the hash length, so
@@ -1002,9 +1003,12 @@ namespace RKSV.Light.APDU
                     signature = null;
                     return false;
                 }
-                // The signature is whatever payload the PSO command returned. A failed sign still
-                // returns true, with the error text bytes in the signature.
-                ExecuteCommand(readerName, apduBuffer, out response);
+                // The signature is the payload of the PSO command; a refused sign returns false.
+                if (!ExecuteCommand(readerName, apduBuffer, out response))
+                {
+                    signature = null;
+                    return false;
+                }
                 signature = response;
                 return true;
             }
@@ -1064,7 +1068,11 @@ namespace RKSV.Light.APDU
                     signature = null;
                     return false;
                 }
-                ExecuteCommand(readerName, apduBuffer, out response);
+                if (!ExecuteCommand(readerName, apduBuffer, out response))
+                {
+                    signature = null;
+                    return false;
+                }
                 signature = response;
 
                 return true;

@@ -54,8 +54,10 @@ namespace RKSV.Light.Common
             {
                 DirectorySearcher ds = new DirectorySearcher(de);
                 ds.Filter = "(ecmScdHardwareId=" + pub_serial + ")";
-                // FindOne returns null when nothing matches, and reading result.Path then throws.
+                // FindOne returns null when nothing matches: no certificate.
                 SearchResult result = ds.FindOne();
+                if (result == null)
+                    return null;
                 using (DirectoryEntry entry = new DirectoryEntry(result.Path, "", "", AuthenticationTypes.None))
                 {
                     // Yields null when the attribute is absent or not binary.

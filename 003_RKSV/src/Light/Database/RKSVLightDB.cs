@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Text;
+using System.Data;
 using System.Data.SqlClient;
 using RKSV.Light.Common;
 using System.ServiceModel;
@@ -159,7 +160,7 @@ namespace RKSV.Light.Database
 
         public long GetNextIVNR(string tabname)
         {
-            SqlTransaction transaction = m_sqlconnection.BeginTransaction();
+            SqlTransaction transaction = m_sqlconnection.BeginTransaction(IsolationLevel.Serializable);
             long retVal = 0;
             long IDIVNR = 0;
             try

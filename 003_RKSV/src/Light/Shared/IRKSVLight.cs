@@ -37,7 +37,7 @@ namespace RKSV.Light.Shared
         RetVal RemoveStoredUser(DBUserCredentials credencials, ref RKSVUser user);
 
         [OperationContract]
-        RetVal RemoveStoredCompany(DBUserCredentials credencials, ref RKSVUser user);
+        RetVal RemoveStoredCompany(DBUserCredentials credencials, ref RKSVCompany company);
 
         [OperationContract]
         RetVal ExportReceipts(DBUserCredentials credencials, RKSVCashBox cashbox, DateTime from, DateTime to, out List<RKSVReceipt> receipts);
