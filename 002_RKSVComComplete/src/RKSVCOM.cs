@@ -187,9 +187,7 @@ namespace RKSVComComplete
                 }
                 // 32 bytes encode to 44 Base64 characters (11 groups of 4, the last ending in one
                 // '=' pad), the form SignReceipt expects in sAesKey.
-                string base64str = Convert.ToBase64String(hash);
-
-                result = base64str;
+                result = Convert.ToBase64String(hash);
                 return true;
             }
             catch (Exception ex)
@@ -220,12 +218,10 @@ namespace RKSVComComplete
                 var decoded = Encoding.UTF8.GetString(RKSVLight.Base64UrlDecode(jwsSplit[1]));
 
                 // Extrahierte Daten mit Signatur per "_" trennen
-                var header = Convert.ToBase64String(RKSVLight.Base64UrlDecode(jwsSplit[2]));
+                var signature = Convert.ToBase64String(RKSVLight.Base64UrlDecode(jwsSplit[2]));
                 // Result shape: payload text, then "_", then the signature in standard Base64
                 // (with '+', '/' and '=' padding instead of the URL alphabet).
-                string extractData = decoded + "_" + header;
-
-                text = extractData;
+                text = decoded + "_" + signature;
                 return true;
             }
             catch (Exception ex)
@@ -440,30 +436,30 @@ namespace RKSVComComplete
             {
                 var rksv = new RKSVLight();
 
-                string certificateBase64Unix;
-                string certificateChainUnix;
-                var getCertResult = rksv.GetCardCertificate(readerName, out certificateBase64Unix,
-                                                                out certificateChainUnix);
+                string cardCertificateBase64;
+                string cardCertificateChain;
+                var getCertResult = rksv.GetCardCertificate(readerName, out cardCertificateBase64,
+                                                                out cardCertificateChain);
 
                 if (getCertResult.Passed == true)
                 {
-                    certificateBase64 = certificateBase64Unix;
+                    certificateBase64 = cardCertificateBase64;
 
                     // When the card supplies no chain, the chain is built from the end-user
                     // certificate.
-                    if (certificateChainUnix == null || certificateChainUnix == string.Empty)
+                    if (cardCertificateChain == null || cardCertificateChain == string.Empty)
                     {
-                        RKSVLight.GetCertificateChain(certificateBase64Unix, out certificateChainUnix, false);
+                        RKSVLight.GetCertificateChain(cardCertificateBase64, out cardCertificateChain, false);
                     }
 
-                    certificateBase64 = certificateBase64Unix;
-                    certificateChainBase64 = certificateChainUnix;
+                    certificateBase64 = cardCertificateBase64;
+                    certificateChainBase64 = cardCertificateChain;
 
                     return true;
                 }
                 else
                 {
-                    certificateBase64 = certificateBase64Unix;
+                    certificateBase64 = cardCertificateBase64;
                     return false;
                 }
             }
@@ -748,7 +744,7 @@ namespace RKSVComComplete
         /// <summary>
         /// Signiert den Schulungsbeleg
         /// </summary>
-        public bool SignTrainReceipt(string sKassenID, string sCardSerial, string sReaderName, string sReNummer,
+        public bool SignTrainReceipt(string sKassenID, string sReaderName, string sCardPIN, string sReNummer,
                                         string sReBelegDatumUhrzeit, string sReBetragSatzNormal,
                                         string sReBetragSatzErmaessigt1, string sReBetragSatzErmaessigt2,
                                         string sReBetragSatzBesonders, string sReBetragSatzNull, string sReSigVorigerBeleg,
@@ -833,7 +829,7 @@ namespace RKSVComComplete
 
                 // TRAIN case
                 var result = rksvLight.SignReceiptSpecial("TRA", receipt,
-                                                                out _output, new byte[32], sCardSerial, sReaderName);
+                                                                out _output, new byte[32], sReaderName, sCardPIN);
 
                 if (!result.Passed)
                 {
