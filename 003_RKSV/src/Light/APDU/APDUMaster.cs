@@ -987,9 +987,8 @@ namespace RKSV.Light.APDU
         {
             try
             {
-                // This command is named mseApdu but is sent as a plain file select. Its result is
-                // ignored, so only the PIN verify gates signing.
-                byte[] mseApdu = "00A4000C02DF01".ToByteArray();
+                // The file select result is ignored, so only the PIN verify gates signing.
+                byte[] selectApdu = "00A4000C02DF01".ToByteArray();
 
                 byte[] verifyAPDU = ("002000810826" + pin + "FFFFFFFF").ToByteArray();
                 SHA256Managed crypt = new System.Security.Cryptography.SHA256Managed();
@@ -997,7 +996,7 @@ namespace RKSV.Light.APDU
 
                 byte[] apduBuffer = PsoCdsApdu(hash);
 
-                ExecuteCommand(readerName, mseApdu, out byte[] response);
+                ExecuteCommand(readerName, selectApdu, out byte[] response);
                 if (!ExecuteCommand(readerName, verifyAPDU, out response))
                 {
                     signature = null;
@@ -1328,7 +1327,7 @@ namespace RKSV.Light.APDU
         {
             byte[] format2PIN = getFormat2PIN(pin);
 
-            byte[] mseApdu = "00a40804021fff".ToByteArray();
+            byte[] selectApdu = "00a40804021fff".ToByteArray();
             byte[] verifyAPDU = null;
             // Any card type other than the two GT versions leaves verifyAPDU null, and it is still
             // passed to ExecuteCommand.
@@ -1343,7 +1342,7 @@ namespace RKSV.Light.APDU
             }
 
 
-            ExecuteCommand(readerName, mseApdu, out byte[] response1);
+            ExecuteCommand(readerName, selectApdu, out byte[] response1);
             if (!ExecuteCommand(readerName, verifyAPDU, out byte[] response))
                 return false;
 
@@ -1360,12 +1359,12 @@ namespace RKSV.Light.APDU
         {
             byte[] format2PIN = getFormat2PIN(pin);
 
-            byte[] mseApdu = "00A4000C02DF01".ToByteArray();
+            byte[] selectApdu = "00A4000C02DF01".ToByteArray();
             // The 8-byte format-2 block (for example 26 12 34 56 FF FF FF FF) is sent as hex after
             // the header 00 20 00 81 08.
             byte[] verifyAPDU = ("0020008108" + format2PIN.ToHexString()).ToByteArray();
 
-            ExecuteCommand(readerName, mseApdu, out byte[] response);
+            ExecuteCommand(readerName, selectApdu, out byte[] response);
             return ExecuteCommand(readerName, verifyAPDU, out response);
         }
 
