@@ -58,11 +58,11 @@ namespace RKSV.Light
                 qr.Height = 256;
 
                 string[] ret = receipt.JWSToken.Split('.');
-                byte[] b1 = Base64UrlDecode(ret[1]);
-                byte[] b2 = Base64UrlDecode(ret[2]);
+                byte[] payload = Base64UrlDecode(ret[1]);
+                byte[] signature = Base64UrlDecode(ret[2]);
 
                 qr.BackColor = Color.White;
-                qr.Text = System.Text.Encoding.UTF8.GetString(b1) + "_" + Convert.ToBase64String(b2);
+                qr.Text = System.Text.Encoding.UTF8.GetString(payload) + "_" + Convert.ToBase64String(signature);
                 qr.DrawToBitmap(bm, new Rectangle(0, 0, 256, 256));
                 using MemoryStream ms = new MemoryStream();
                 bm.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
@@ -71,7 +71,7 @@ namespace RKSV.Light
                 output.QROutput = System.Convert.ToBase64String(ms.ToArray());
                 output.QRText = qr.Text;
 
-                string msg = System.Text.Encoding.UTF8.GetString(b1) + "_" + Convert.ToBase64String(b2);
+                string msg = System.Text.Encoding.UTF8.GetString(payload) + "_" + Convert.ToBase64String(signature);
                 using System.Drawing.Image imgOCRA = GetOCRAImage(msg);
                 using MemoryStream msOCRA = new MemoryStream();
                 imgOCRA.Save(msOCRA, System.Drawing.Imaging.ImageFormat.Jpeg);
@@ -110,7 +110,7 @@ namespace RKSV.Light
 
             g.Save();
 
-            return imgres as System.Drawing.Image;
+            return imgres;
         }
 
         public RetVal GetQrCodeString(string jwsInput, out string qrOutput)
@@ -118,9 +118,9 @@ namespace RKSV.Light
             try
             {
                 string[] ret = jwsInput.Split('.');
-                byte[] b1 = Base64UrlDecode(ret[1]);
-                byte[] b2 = Base64UrlDecode(ret[2]);
-                qrOutput = System.Text.Encoding.UTF8.GetString(b1) + "_" + Convert.ToBase64String(b2);
+                byte[] payload = Base64UrlDecode(ret[1]);
+                byte[] signature = Base64UrlDecode(ret[2]);
+                qrOutput = System.Text.Encoding.UTF8.GetString(payload) + "_" + Convert.ToBase64String(signature);
 
                 return RetVal.OK();
             }
@@ -193,8 +193,8 @@ namespace RKSV.Light
                 // Try signing
                 if (!SignRKSVReceipt(ref receipt, out byte[] chainedBytes, out byte[] signature, aeskey, cardPIN, reader))
                 {
-                    byte[] chainedBytes2 = System.Text.Encoding.UTF8.GetBytes("Sicherheitseinrichtung ausgefallen");
-                    output.JWSToken = receipt.JWSHeader + "." + receipt.JWSPayload + "." + Base64UrlEncode(chainedBytes2);
+                    byte[] failedSignature = System.Text.Encoding.UTF8.GetBytes("Sicherheitseinrichtung ausgefallen");
+                    output.JWSToken = receipt.JWSHeader + "." + receipt.JWSPayload + "." + Base64UrlEncode(failedSignature);
                     GetQrCodeString(output.JWSToken, out string qrString);
                     output.QRText = qrString;
 
@@ -244,8 +244,8 @@ namespace RKSV.Light
                 // Try signing
                 if (!SignRKSVReceiptSpecial(specialMarker, ref receipt, out byte[] chainedBytes, out byte[] signature, aeskey, cardPIN, reader))
                 {
-                    byte[] chainedBytes2 = System.Text.Encoding.UTF8.GetBytes("Sicherheitseinrichtung ausgefallen");
-                    receipt.JWSToken = receipt.JWSHeader + "." + receipt.JWSPayload + "." + Base64UrlEncode(chainedBytes2);
+                    byte[] failedSignature = System.Text.Encoding.UTF8.GetBytes("Sicherheitseinrichtung ausgefallen");
+                    receipt.JWSToken = receipt.JWSHeader + "." + receipt.JWSPayload + "." + Base64UrlEncode(failedSignature);
 
                     isFailure = true;
                 }
@@ -426,8 +426,7 @@ namespace RKSV.Light
 
         public static string BigIntegerConversion(string hexstring)
         {
-            BigInteger result = new BigInteger();
-            result = BigInteger.Parse(hexstring, System.Globalization.NumberStyles.AllowHexSpecifier);
+            BigInteger result = BigInteger.Parse(hexstring, System.Globalization.NumberStyles.AllowHexSpecifier);
             return result.ToString();
         }
 
@@ -841,60 +840,60 @@ namespace RKSV.Light
             
 
             SHA256Managed sha256 = new SHA256Managed();
-            byte[] Hashx = sha256.ComputeHash(System.Text.Encoding.UTF8.GetBytes(rkv.SigVorrigerBeleg));
-            byte[] HashxShort = new byte[8];
-            Buffer.BlockCopy(Hashx, 0, HashxShort, 0, HashxShort.Length);
-            sigPrev = System.Convert.ToBase64String(HashxShort);
+            byte[] sigPrevHash = sha256.ComputeHash(System.Text.Encoding.UTF8.GetBytes(rkv.SigVorrigerBeleg));
+            byte[] sigPrevHashShort = new byte[8];
+            Buffer.BlockCopy(sigPrevHash, 0, sigPrevHashShort, 0, sigPrevHashShort.Length);
+            sigPrev = System.Convert.ToBase64String(sigPrevHashShort);
             sha256.Dispose();
 
 
 
 
-            string res3 = "";
+            string concatenated = "";
             switch (cardType)
             {
                 case CardOSVersion.AT_OS_4_0:
-                    res3 = "_R1-AT1_";
+                    concatenated = Diverses.m_RKA_ATrust;
                     break;
                     
                 case CardOSVersion.AT_OS_5_3:
-                    res3 = "_R1-AT1_";
+                    concatenated = Diverses.m_RKA_ATrust;
                     break;
 
                 case CardOSVersion.GT_OS_5_0:
-                    res3 = "_R1-AT2_";
+                    concatenated = Diverses.m_RKA_GTrust;
                     break;
 
                 case CardOSVersion.GT_OS_5_3:
-                    res3 = "_R1-AT2_";
+                    concatenated = Diverses.m_RKA_GTrust;
                     break;
 
                 default:
-                    res3 = "_" + algoShort + "_";
+                    concatenated = "_" + algoShort + "_";
                     break;
 
             }
 
-            res3 += rkv.KassenIdentifikation + "_";
-            res3 += rkv.Belegnummer + "_";
-            res3 += ConvertDateTimeToISOTime(rkv.BelegDatumUhrzeit) + "_";
+            concatenated += rkv.KassenIdentifikation + "_";
+            concatenated += rkv.Belegnummer + "_";
+            concatenated += ConvertDateTimeToISOTime(rkv.BelegDatumUhrzeit) + "_";
 
-            res3 += rkv.BetragSatzNormal.ToString("F2") + "_";
-            res3 += rkv.BetragSatzErmaessigt1.ToString("F2") + "_";
-            res3 += rkv.BetragSatzErmaessigt2.ToString("F2") + "_";
-            res3 += rkv.BetragSatzNull.ToString("F2") + "_";
-            res3 += rkv.BetragSatzBesonders.ToString("F2") + "_";
-
-
+            concatenated += rkv.BetragSatzNormal.ToString("F2") + "_";
+            concatenated += rkv.BetragSatzErmaessigt1.ToString("F2") + "_";
+            concatenated += rkv.BetragSatzErmaessigt2.ToString("F2") + "_";
+            concatenated += rkv.BetragSatzNull.ToString("F2") + "_";
+            concatenated += rkv.BetragSatzBesonders.ToString("F2") + "_";
 
 
 
 
-            res3 += System.Convert.ToBase64String(encrypted) + "_";
-            res3 += rkv.ZertifikatSeriennummer + "_";
-            res3 += sigPrev;
 
-            result = res3;
+
+            concatenated += System.Convert.ToBase64String(encrypted) + "_";
+            concatenated += rkv.ZertifikatSeriennummer + "_";
+            concatenated += sigPrev;
+
+            result = concatenated;
         }
 
         public void ConcatenateFieldsSpecial(string specialMarker, ref RKSVReceipt rkv, out string result, byte[] aeskey, string algoShort, CardOSVersion cardType)
@@ -902,58 +901,58 @@ namespace RKSV.Light
             string sigPrev = "";
 
             SHA256Managed sha256 = new SHA256Managed();
-            byte[] Hashx = sha256.ComputeHash(System.Text.Encoding.UTF8.GetBytes(rkv.SigVorrigerBeleg));
-            byte[] HashxShort = new byte[8];
-            Buffer.BlockCopy(Hashx, 0, HashxShort, 0, HashxShort.Length);
-            sigPrev = System.Convert.ToBase64String(HashxShort);
+            byte[] sigPrevHash = sha256.ComputeHash(System.Text.Encoding.UTF8.GetBytes(rkv.SigVorrigerBeleg));
+            byte[] sigPrevHashShort = new byte[8];
+            Buffer.BlockCopy(sigPrevHash, 0, sigPrevHashShort, 0, sigPrevHashShort.Length);
+            sigPrev = System.Convert.ToBase64String(sigPrevHashShort);
             sha256.Dispose();
 
 
 
 
-            string res3 = "";
+            string concatenated = "";
             switch (cardType)
             {
                 case CardOSVersion.AT_OS_4_0:
-                    res3 = "_R1-AT1_";
+                    concatenated = Diverses.m_RKA_ATrust;
                     break;
 
                 case CardOSVersion.AT_OS_5_3:
-                    res3 = "_R1-AT1_";
+                    concatenated = Diverses.m_RKA_ATrust;
                     break;
 
                 case CardOSVersion.GT_OS_5_0:
-                    res3 = "_R1-AT2_";
+                    concatenated = Diverses.m_RKA_GTrust;
                     break;
 
                 case CardOSVersion.GT_OS_5_3:
-                    res3 = "_R1-AT2_";
+                    concatenated = Diverses.m_RKA_GTrust;
                     break;
 
                 default:
-                    res3 = "_" + algoShort + "_";
+                    concatenated = "_" + algoShort + "_";
                     break;
 
             }
 
-            res3 += rkv.KassenIdentifikation + "_";
-            res3 += rkv.Belegnummer + "_";
-            res3 += ConvertDateTimeToISOTime(rkv.BelegDatumUhrzeit) + "_";
+            concatenated += rkv.KassenIdentifikation + "_";
+            concatenated += rkv.Belegnummer + "_";
+            concatenated += ConvertDateTimeToISOTime(rkv.BelegDatumUhrzeit) + "_";
 
-            res3 += rkv.BetragSatzNormal.ToString("F2") + "_";
-            res3 += rkv.BetragSatzErmaessigt1.ToString("F2") + "_";
-            res3 += rkv.BetragSatzErmaessigt2.ToString("F2") + "_";
-            res3 += rkv.BetragSatzNull.ToString("F2") + "_";
-            res3 += rkv.BetragSatzBesonders.ToString("F2") + "_";
-
-
+            concatenated += rkv.BetragSatzNormal.ToString("F2") + "_";
+            concatenated += rkv.BetragSatzErmaessigt1.ToString("F2") + "_";
+            concatenated += rkv.BetragSatzErmaessigt2.ToString("F2") + "_";
+            concatenated += rkv.BetragSatzNull.ToString("F2") + "_";
+            concatenated += rkv.BetragSatzBesonders.ToString("F2") + "_";
 
 
-            res3 += System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(specialMarker)) + "_";
-            res3 += rkv.ZertifikatSeriennummer + "_";
-            res3 += sigPrev;
 
-            result = res3;
+
+            concatenated += System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(specialMarker)) + "_";
+            concatenated += rkv.ZertifikatSeriennummer + "_";
+            concatenated += sigPrev;
+
+            result = concatenated;
         }
 
         public static bool GetCertificateChain(string certificate, out string chainBase64, bool isFile = true)
@@ -1147,9 +1146,9 @@ namespace RKSV.Light
 
             export += "\"Belege-kompakt\": [\r\n";
 
-            var foo1 = rechnungenCashbox.Where(x => x.ReDatum >= von && x.ReDatum <= bis);
+            var receiptsInPeriod = rechnungenCashbox.Where(x => x.ReDatum >= von && x.ReDatum <= bis);
 
-            foreach (var re in foo1)
+            foreach (var re in receiptsInPeriod)
             {
                 export += "\"" + re.JWSToken + "\",\r\n";
             }
@@ -1206,9 +1205,9 @@ namespace RKSV.Light
                 string jwsSig = jwsSplitup[2];
                 string jwsRecover = jwsHeader + "." + jwsPayload;
 
-                byte[] sigDemcoded = Base64UrlDecode(jwsSig);
+                byte[] sigDecoded = Base64UrlDecode(jwsSig);
 
-                if (m_APDU.VerifySignature(System.Text.Encoding.UTF8.GetBytes(jwsRecover), sigDemcoded, certificate, false))
+                if (m_APDU.VerifySignature(System.Text.Encoding.UTF8.GetBytes(jwsRecover), sigDecoded, certificate, false))
                 {
                     return RetVal.OK("Signature is valid");
                 }
