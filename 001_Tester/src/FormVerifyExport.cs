@@ -93,19 +93,19 @@ namespace Tester
             string PreEndTMP = "CASHBOX-DEMO-1";
             string ChainOk;
 
-            foreach (string chain in receipts)
+            foreach (string receipt in receipts)
             {
                 // The expected link is hashed from the previous receipt's full compact string, or
                 // from the fixed start value for the first receipt. It must be computed before
                 // PreEndTMP moves on to the current receipt.
                 hashTMP = ComputeJWSSha(PreEndTMP);
-                VerifyReceipt(chain, tbAes.Text, tbCert.Text, out sigDefect, out sigValid, out umsatz, out sigCertSerial, out ReNum, out sigLast);
+                VerifyReceipt(receipt, tbAes.Text, tbCert.Text, out sigDefect, out sigValid, out umsatz, out sigCertSerial, out ReNum, out sigLast);
                 // The previous-signature field of the payload must equal the 12-character hash of
                 // the receipt before.
                 if (sigLast == hashTMP) ChainOk = "Chain OK"; else ChainOk = "Chain Broken";
                 tbOutput.Text = tbOutput.Text + cnt++ + " - ReNum: " + ReNum + "  --  Signature: " + Valid(sigValid) + " --- SigDefect: " + Defect(sigDefect) + " SN: " + sigCertSerial + " Umsatz: " + umsatz + " Chain: " + ChainOk + "\r\n";
                 // The chain hash for the next receipt is taken from this whole receipt string.
-                PreEndTMP = chain;
+                PreEndTMP = receipt;
             }
         }
 
