@@ -583,7 +583,7 @@ namespace RKSVComComplete
                 receipt.SigVorrigerBeleg = sReSigVorigerBeleg;
                 receipt.BelegDatumUhrzeit = datBelegDatumUhrzeit;
 
-                var _output = new RKSVReceiptOutput();
+                RKSVReceiptOutput output;
 
                 // Invalid Base64 throws FormatException, and the catch returns its message in
                 // sAntwort.
@@ -596,21 +596,21 @@ namespace RKSVComComplete
                     return false;
                 }
 
-                RetVal result = rksvLight.SignReceipt(receipt, out _output, aesKey, sReaderName, sCardPIN, sReaderName);
+                RetVal result = rksvLight.SignReceipt(receipt, out output, aesKey, sReaderName, sCardPIN, sReaderName);
 
                 // When signing fails, the JWS and QR text produced so far are still handed back,
                 // the OCR image stays empty, and sAntwort gets the status text.
                 if (!result.Passed)
                 {
-                    sJWSCompactresult = _output.JWSToken;
-                    sQRImageBase64 = _output.QROutput;
+                    sJWSCompactresult = output.JWSToken;
+                    sQRImageBase64 = output.QROutput;
                     sAntwort = result.Status;
                     return false;
                 }
 
-                sJWSCompactresult = _output.JWSToken;
-                sQRImageBase64 = _output.QROutput;
-                sOCRAImageBase64 = _output.OCRAOutput;
+                sJWSCompactresult = output.JWSToken;
+                sQRImageBase64 = output.QROutput;
+                sOCRAImageBase64 = output.OCRAOutput;
 
                 return true;
             }
@@ -712,23 +712,23 @@ namespace RKSVComComplete
                 receipt.SigVorrigerBeleg = sReSigVorigerBeleg;
                 receipt.BelegDatumUhrzeit = datBelegDatumUhrzeit;
 
-                var _output = new RKSVReceiptOutput();
+                RKSVReceiptOutput output;
 
                 // STORNO case
                 var result = rksvLight.SignReceiptSpecial("STO", receipt,
-                                                                out _output, new byte[32], sReaderName, sCardPIN);
+                                                                out output, new byte[32], sReaderName, sCardPIN);
 
                 if (!result.Passed)
                 {
-                    sJWSCompactresult = _output.JWSToken;
-                    sQRImageBase64 = _output.QROutput;
+                    sJWSCompactresult = output.JWSToken;
+                    sQRImageBase64 = output.QROutput;
                     sAntwort = result.Status;
                     return false;
                 }
 
-                sJWSCompactresult = _output.JWSToken;
-                sQRImageBase64 = _output.QROutput;
-                sOCRAImageBase64 = _output.OCRAOutput;
+                sJWSCompactresult = output.JWSToken;
+                sQRImageBase64 = output.QROutput;
+                sOCRAImageBase64 = output.OCRAOutput;
 
                 return true;
             }
@@ -825,23 +825,23 @@ namespace RKSVComComplete
                 receipt.SigVorrigerBeleg = sReSigVorigerBeleg;
                 receipt.BelegDatumUhrzeit = datBelegDatumUhrzeit;
 
-                var _output = new RKSVReceiptOutput();
+                RKSVReceiptOutput output;
 
                 // TRAIN case
                 var result = rksvLight.SignReceiptSpecial("TRA", receipt,
-                                                                out _output, new byte[32], sReaderName, sCardPIN);
+                                                                out output, new byte[32], sReaderName, sCardPIN);
 
                 if (!result.Passed)
                 {
-                    sJWSCompactresult = _output.JWSToken;
-                    sQRImageBase64 = _output.QROutput;
+                    sJWSCompactresult = output.JWSToken;
+                    sQRImageBase64 = output.QROutput;
                     sAntwort = result.Status;
                     return false;
                 }
 
-                sJWSCompactresult = _output.JWSToken;
-                sQRImageBase64 = _output.QROutput;
-                sOCRAImageBase64 = _output.OCRAOutput;
+                sJWSCompactresult = output.JWSToken;
+                sQRImageBase64 = output.QROutput;
+                sOCRAImageBase64 = output.OCRAOutput;
 
                 return true;
             }
